@@ -59,6 +59,10 @@ namespace TinyVideoCropperLab
             double endSeconds = options.SourceDurationSeconds > 0.0 ? options.SourceDurationSeconds : 0.0;
             bool hasStart = TryParseTimeSeconds(start, out startSeconds);
             bool hasEnd = TryParseTimeSeconds(end, out endSeconds);
+            if (!hasEnd)
+            {
+                endSeconds = options.SourceDurationSeconds;
+            }
             bool hasUsefulTrim = hasStart || hasEnd;
 
             if (options.SourceDurationSeconds > 0.0 && startSeconds <= 0.0001 && endSeconds >= options.SourceDurationSeconds - 0.0001)
