@@ -93,7 +93,7 @@ namespace TinyVideoCropperLab
             for (int i = 0; streams != null && i < streams.Length && video == null; i++)
             {
                 Dictionary<string, object> stream = streams[i] as Dictionary<string, object>;
-                if (ReadText(stream, "codec_type") == "video")
+                if (string.Equals(ReadText(stream, "codec_type"), "video", StringComparison.Ordinal))
                 {
                     video = stream;
                 }
@@ -118,20 +118,15 @@ namespace TinyVideoCropperLab
                 info.DurationSeconds = ReadNumber(video, "duration");
             }
 
+            info.Rotation = (int)ReadNumber(ReadObject(video, "tags"), "rotate");
             object[] sideData = video.ContainsKey("side_data_list") ? video["side_data_list"] as object[] : null;
-            bool hasRotation = false;
-            for (int i = 0; sideData != null && i < sideData.Length && !hasRotation; i++)
+            for (int i = 0; sideData != null && i < sideData.Length; i++)
             {
                 Dictionary<string, object> item = sideData[i] as Dictionary<string, object>;
-                hasRotation = item != null && item.ContainsKey("rotation");
-                if (hasRotation)
+                if (item != null && item.ContainsKey("rotation"))
                 {
                     info.Rotation = (int)ReadNumber(item, "rotation");
                 }
-            }
-            if (!hasRotation)
-            {
-                info.Rotation = (int)ReadNumber(ReadObject(video, "tags"), "rotate");
             }
             return info;
         }
