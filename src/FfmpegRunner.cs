@@ -238,8 +238,8 @@ namespace TinyVideoCropperLab
 
             using (Process process = Process.Start(info))
             {
-                string stdout = process.StandardOutput.ReadToEnd();
-                string stderr = process.StandardError.ReadToEnd();
+                Task<string> stdout = process.StandardOutput.ReadToEndAsync();
+                Task<string> stderr = process.StandardError.ReadToEndAsync();
                 if (!process.WaitForExit(20000))
                 {
                     try
@@ -254,7 +254,7 @@ namespace TinyVideoCropperLab
                 }
                 if (process.ExitCode != 0 || !File.Exists(outputPath))
                 {
-                    error = string.IsNullOrEmpty(stderr) ? stdout : stderr;
+                    error = string.IsNullOrEmpty(stderr.Result) ? stdout.Result : stderr.Result;
                     return false;
                 }
             }

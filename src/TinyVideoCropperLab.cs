@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing.Imaging;
 using System.Globalization;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -78,12 +79,12 @@ namespace TinyVideoCropperLab
             string json;
             using (Process process = Process.Start(startInfo))
             {
+                Task<string> stderr = process.StandardError.ReadToEndAsync();
                 json = process.StandardOutput.ReadToEnd();
-                string stderr = process.StandardError.ReadToEnd();
                 process.WaitForExit();
                 if (process.ExitCode != 0)
                 {
-                    throw new InvalidOperationException("ffprobe could not read the video. " + stderr.Trim());
+                    throw new InvalidOperationException("ffprobe could not read the video. " + stderr.Result.Trim());
                 }
             }
 
