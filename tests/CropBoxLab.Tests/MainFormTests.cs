@@ -105,6 +105,12 @@ namespace TinyVideoCropperLab.Tests
                 Assert.Equal(VideoInfo.FormatTime(slider.EndSeconds), endBox.Text);
                 Assert.Equal("00:00", startBox.Text);
                 Assert.Equal("Duration: " + VideoInfo.FormatTime(slider.EndSeconds), durationLabel.Text);
+
+                Desktop.Drag(slider, slider.ClientSize.Width / 2, trackY, 0, trackY);
+                Assert.Equal(0.0, slider.EndSeconds);
+                Desktop.Drag(slider, 12, trackY, slider.ClientSize.Width / 2, trackY);
+                Assert.InRange(slider.EndSeconds, 1.5, 2.5);
+                Assert.Equal(0.0, slider.StartSeconds);
             });
         }
 

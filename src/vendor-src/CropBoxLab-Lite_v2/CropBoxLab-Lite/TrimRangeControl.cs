@@ -172,6 +172,12 @@ namespace TinyVideoCropperLab
 
             double seconds = this.XToSeconds(e.X);
             double delta = seconds - this.dragMouseSeconds;
+            if (this.dragMode == DragMode.Start && this.dragStartSeconds == this.dragEndSeconds && this.startSeconds == this.endSeconds && seconds > this.endSeconds)
+            {
+                // The handles met when the drag began and the start handle won the hit test: moving right takes the end handle.
+                this.dragMode = DragMode.End;
+            }
+
             if (this.dragMode == DragMode.Range)
             {
                 double newStart = this.dragStartSeconds + delta;
