@@ -341,13 +341,21 @@ namespace TinyVideoCropperLab
 
                 string tempFrame = Path.Combine(Path.GetTempPath(), "TinyVideoCropperLab-" + Guid.NewGuid().ToString("N") + ".png");
                 string extractFailure;
-                if (!FfmpegRunner.CreatePreviewFrame(ffmpegPath, path, tempFrame, currentVideo.DurationSeconds, out extractFailure))
+                Image frame;
+                try
                 {
-                    throw new InvalidOperationException("Unable to create preview frame: " + extractFailure);
+                    if (!FfmpegRunner.CreatePreviewFrame(ffmpegPath, path, tempFrame, currentVideo.DurationSeconds, out extractFailure))
+                    {
+                        throw new InvalidOperationException("Unable to create preview frame: " + extractFailure);
+                    }
+
+                    frame = LoadImageUnlocked(tempFrame);
+                }
+                finally
+                {
+                    TryDelete(tempFrame);
                 }
 
-                Image frame = LoadImageUnlocked(tempFrame);
-                TryDelete(tempFrame);
                 processingWidth = frame.Width;
                 processingHeight = frame.Height;
                 videoPreview.SetVideo(frame, processingWidth, processingHeight);
@@ -902,7 +910,7 @@ namespace TinyVideoCropperLab
             }
             catch (OperationCanceledException)
             {
-                AppendLog("Canceled.");
+                // Logged once below, as every canceled run is.
             }
             catch (Exception ex)
             {
