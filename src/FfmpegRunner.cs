@@ -511,20 +511,17 @@ namespace TinyVideoCropperLab
             }
 
             string[] parts = text.Split(':');
-            double value;
             double minutes;
-            double raw;
+            double secondsPart;
             if (parts.Length == 2 &&
-                double.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out value) &&
-                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out raw))
+                double.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out minutes) &&
+                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out secondsPart))
             {
-                minutes = value;
-                seconds = minutes * 60.0 + raw;
+                seconds = minutes * 60.0 + secondsPart;
                 return true;
             }
 
             double hours;
-            double secondsPart;
             if (parts.Length == 3 &&
                 double.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out hours) &&
                 double.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out minutes) &&

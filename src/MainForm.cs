@@ -641,11 +641,9 @@ namespace TinyVideoCropperLab
             }
 
             double hours;
-            double outerSeconds;
-            double thirdSeconds;
-            if (parts.Length == 3 && double.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out hours) && double.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out outerSeconds) && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out thirdSeconds))
+            if (parts.Length == 3 && double.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out hours) && double.TryParse(parts[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out minutes) && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out innerSeconds))
             {
-                seconds = hours * 3600.0 + outerSeconds * 60.0 + thirdSeconds;
+                seconds = hours * 3600.0 + minutes * 60.0 + innerSeconds;
                 return seconds >= 0;
             }
 
