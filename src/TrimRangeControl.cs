@@ -190,7 +190,7 @@ namespace TinyVideoCropperLab
 
                 if (newEnd > this.durationSeconds)
                 {
-                    var shift = newEnd - this.durationSeconds;
+                    double shift = newEnd - this.durationSeconds;
                     newStart -= shift;
                     newEnd = this.durationSeconds;
                     if (newStart < 0.0)
