@@ -778,7 +778,7 @@ namespace TinyVideoCropperLab
             string preset = Convert.ToString(cropAspectPresetBox.SelectedItem);
             if (string.Equals(preset, "Source", StringComparison.OrdinalIgnoreCase) && currentVideo != null && currentVideo.Height > 0)
             {
-                return (double)currentVideo.Width / (double)currentVideo.Height;
+                return (double)currentVideo.Width / currentVideo.Height;
             }
             if (string.Equals(preset, "16:9", StringComparison.OrdinalIgnoreCase))
             {
@@ -1274,7 +1274,6 @@ namespace TinyVideoCropperLab
             videoInfoLabel.AutoEllipsis = true;
             videoInfoLabel.ForeColor = Color.FromArgb(43, 52, 65);
             videoInfoLabel.Text = "No video loaded";
-            videoInfoLabel.AutoEllipsis = true;
             ffmpegNoticeLink.AutoSize = true;
             ffmpegNoticeLink.Text = "FFmpeg notice";
             ffmpegNoticeLink.LinkColor = Color.FromArgb(0, 92, 160);

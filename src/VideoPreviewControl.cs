@@ -203,8 +203,7 @@ namespace TinyVideoCropperLab
 
             if (this.dragMode == ModeNone)
             {
-                int hit = this.HitTest(e.Location);
-                this.Cursor = CursorForMode(hit);
+                this.Cursor = CursorForMode(this.HitTest(e.Location));
                 return;
             }
 
